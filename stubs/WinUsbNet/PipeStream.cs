@@ -1,7 +1,8 @@
 /*
  * Stand-in for WinUsbNet's PipeStream: one pipe of the stand-in UsbDevice. The out pipe puts what
  * is written to it into the in pipe's buffer. A read waits up to ReadTimeout ms for data, returns
- * what has come up to the count asked, and throws TimeoutException when nothing came.
+ * what has come up to the count asked, and throws TimeoutException when nothing came. Once the
+ * device is pulled out and the buffer is empty, a read returns 0, the end of the stream.
  */
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,10 @@ namespace WinUsbNet
             {
                 while (m_buffer.Count == 0)
                 {
+                    if (m_device.PulledOut)
+                    {
+                        return 0;
+                    }
                     if (!Monitor.Wait(m_buffer, ReadTimeout))
                     {
                         throw new TimeoutException("The pipe read timed out.");
@@ -68,13 +73,12 @@ namespace WinUsbNet
         public int ReadByte()
         {
             byte[] b = new byte[1];
-            Read(b, 0, 1);
-            return b[0];
+            return Read(b, 0, 1) == 0 ? -1 : b[0];
         }
 
         public void Write(byte[] buffer, int offset, int count)
         {
-            m_device.checkOpen();
+            m_device.checkConnected();
             lock (m_loopback.m_buffer)
             {
                 for (int i = 0; i < count; i++)

@@ -1,6 +1,7 @@
 /*
  * Stand-in for WinUsbNet's UsbDevice: a plain device in memory, no USB underneath. A caller plugs
- * one in under an interface GUID with its three strings and may pull it out again. It answers
+ * one in under an interface GUID with its three strings and may pull it out again, after which its
+ * control requests and writes fail and its in pipe ends once emptied. It answers
  * GET_DESCRIPTOR from those strings and the readiness request 0x21/0x20 with 1 (ready), keeps the
  * control requests it gets in order, and has an in pipe at index 1 that returns what is written to
  * the out pipe at index 3.
@@ -21,6 +22,7 @@ namespace WinUsbNet
         private readonly string[] m_strings;
         private readonly List<ushort[]> m_controlRequests = new List<ushort[]>();
 
+        internal bool PulledOut { get; private set; }
         public object Tag { get; set; }
         public bool IsOpen { get; private set; }
         public PipeStream[] PipeStreams { get; private set; }
@@ -50,7 +52,7 @@ namespace WinUsbNet
             {
                 m_plugged.Remove(this);
             }
-            Close();
+            PulledOut = true;
             raiseChanged(this);
         }
 
@@ -104,9 +106,18 @@ namespace WinUsbNet
             }
         }
 
-        private void keep(byte bmRequestType, byte bRequest, ushort wValue, ushort wIndex)
+        internal void checkConnected()
         {
             checkOpen();
+            if (PulledOut)
+            {
+                throw new IOException("The device is not connected.");
+            }
+        }
+
+        private void keep(byte bmRequestType, byte bRequest, ushort wValue, ushort wIndex)
+        {
+            checkConnected();
             lock (m_controlRequests)
             {
                 m_controlRequests.Add(new ushort[] { bmRequestType, bRequest, wValue, wIndex });

@@ -105,6 +105,21 @@ namespace Tests
         }
 
         [Fact]
+        public void aPulledOutDeviceFailsWritesAndReads()
+        {
+            UsbDevice dev = UsbDevice.PlugIn(m_guid, "M", "P", "S");
+            ICommunicationChannel channel = open(dev);
+            // 10000 bytes bring SMP's next write to a readiness poll.
+            channel.write(new byte[10000], 0, 10000);
+            dev.PipeStreams[1].ClearReadBuffer();
+            dev.PullOut();
+
+            Assert.Throws<NativeException>(() => channel.write(new byte[1], 0, 1));
+            Assert.Throws<NativeException>(() => channel.read(new byte[1], 0, 1));
+            Assert.Throws<NativeException>(() => channel.read(new byte[8], 0, 8));
+        }
+
+        [Fact]
         public void timeoutIsAppliedAndAFailedReadThrows()
         {
             UsbDevice dev = UsbDevice.PlugIn(m_guid, "M", "P", "S");

@@ -1,5 +1,6 @@
 /*
- * Thrown by open() when the device cannot be opened, for example because it was pulled out.
+ * Thrown by open() when the device cannot be opened, for example because it was pulled out, and
+ * inside a NativeException by SMPUSBImpl's transmit when its readiness polls keep failing.
  */
 namespace Seldelio.Comm.Exception
 {

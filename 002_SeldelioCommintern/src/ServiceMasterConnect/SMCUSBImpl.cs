@@ -355,9 +355,9 @@ namespace Seldelio.Comm.intern.ServiceMasterConnect
         }
 
         /// <summary>
-        /// Per-attempt time-out is timeout / 3. A single byte is read once without retry, and -1
-        /// only logs. Longer reads go in requests of at most 4096 bytes, advancing by the count
-        /// Read actually returns.
+        /// Per-attempt time-out is timeout / 3. A single byte is read once without retry, and -1,
+        /// the end of the stream, logs and throws. Longer reads go in requests of at most 4096
+        /// bytes, advancing by the count Read actually returns; a 0 counts as a failed attempt.
         /// </summary>
         public void receive(byte[] data, int offset, int len, int timeout)
         {
@@ -374,7 +374,7 @@ namespace Seldelio.Comm.intern.ServiceMasterConnect
                 {
                     bytesRead = 0;
                     SimpleLogger.log.WriteLine("############ Read Byte Error #############");
-                    return;
+                    throw new Seldelio.Comm.Exception.NativeException(0, new System.IO.EndOfStreamException());
                 }
                 data[offset] = (byte)bytesRead;
                 bytesRead = 1;
@@ -390,6 +390,10 @@ namespace Seldelio.Comm.intern.ServiceMasterConnect
                     try
                     {
                         bytesRead = readStream.Read(data, offset + receivedBytes, bytesRead);
+                        if (bytesRead == 0)
+                        {
+                            throw new System.IO.EndOfStreamException();
+                        }
                         break;
                     }
                     catch(System.Exception e)

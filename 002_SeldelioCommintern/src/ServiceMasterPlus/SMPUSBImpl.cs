@@ -170,7 +170,7 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
 
         /// <summary>
         /// Logs any failure and returns null. transmit treats null as "not ready yet" and polls
-        /// again.
+        /// again; the fourth null in one wait ends it.
         /// </summary>
         private byte[] receiveControlMSG(byte bmRequestType, byte bRequest, ushort wValue, ushort wIndex, ushort wLength)
         {
@@ -370,7 +370,8 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
             WinUsbNet.PipeStream readStream = m_device.PipeStreams[1];
             readStream.ReadTimeout = timeout / 3;
 
-            // If ReadByte returns -1, it only logs and returns, leaving data[offset] unwritten.
+            // If ReadByte returns -1, the pipe has ended: it logs and throws, leaving data[offset]
+            // unwritten.
             if (len == 1)
             {
                 bytesRead = readStream.ReadByte();
@@ -378,7 +379,7 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
                 {
                     bytesRead = 0;
                     SimpleLogger.log.WriteLine("############ Read Byte Error #############");
-                    return;
+                    throw new Seldelio.Comm.Exception.NativeException(0, new System.IO.EndOfStreamException());
                 }
                 data[offset] = (byte)bytesRead;
                 bytesRead = 1;
@@ -396,6 +397,11 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
                     try
                     {
                         bytesRead = readStream.Read(data, offset + receivedBytes, bytesRead);
+                        // 0 is the end of the stream, which counts as a failed attempt.
+                        if (bytesRead == 0)
+                        {
+                            throw new System.IO.EndOfStreamException();
+                        }
                         break;
                     }
                     catch(System.Exception e)
@@ -427,6 +433,7 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
                 int sentBytes = 0;
                 byte[] receiveBytes;
                 bool ctsSatisfied = false;
+                int tryCount = 0;
 
                 try
                 {
@@ -444,14 +451,19 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
                         if(m_bytesSentCounter > CTS_CHECK_EVERY_NUMBER_OF_BYTES)
                         {
                             m_bytesSentCounter = 0;
+                            tryCount = 3;
                             do
                             {
                                 // Polls a one-byte control read until the first byte is non-zero.
-                                // A failed or empty read waits 500 ms and logs a dot. A zero byte
-                                // waits 200 ms.
+                                // A failed or empty read waits 500 ms and logs a dot; the fourth
+                                // one takes the device as gone and throws. A zero byte waits 200 ms.
                                 receiveBytes = receiveControlMSG(0x21, 0x20, 0x00, 0x0000, (ushort) 0x0001);
                                 if(receiveBytes == null || receiveBytes.Length == 0)
                                 {
+                                    if(tryCount-- < 1)
+                                    {
+                                        throw new Seldelio.Comm.Exception.DeviceDisconnectedException();
+                                    }
                                     Thread.Sleep(500);
                                     SimpleLogger.log.Write(".");
                                     // In a do-while, continue jumps to the condition. ctsSatisfied

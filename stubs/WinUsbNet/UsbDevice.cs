@@ -22,7 +22,6 @@ namespace WinUsbNet
         private readonly string[] m_strings;
         private readonly List<ushort[]> m_controlRequests = new List<ushort[]>();
 
-        internal bool PulledOut { get; private set; }
         public object Tag { get; set; }
         public bool IsOpen { get; private set; }
         public PipeStream[] PipeStreams { get; private set; }
@@ -52,7 +51,6 @@ namespace WinUsbNet
             {
                 m_plugged.Remove(this);
             }
-            PulledOut = true;
             raiseChanged(this);
         }
 
@@ -81,14 +79,16 @@ namespace WinUsbNet
             get { lock (m_controlRequests) { return m_controlRequests.ToArray(); } }
         }
 
+        internal bool PulledOut
+        {
+            get { lock (m_plugged) { return !m_plugged.Contains(this); } }
+        }
+
         public void Open()
         {
-            lock (m_plugged)
+            if (PulledOut)
             {
-                if (!m_plugged.Contains(this))
-                {
-                    throw new IOException("The device is not connected.");
-                }
+                throw new IOException("The device is not connected.");
             }
             IsOpen = true;
         }

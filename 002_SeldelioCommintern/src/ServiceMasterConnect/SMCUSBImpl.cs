@@ -1,5 +1,5 @@
 /*
- * Drives one WinUSB device like the other USB channel in this document, with control pipe, bulk-in
+ * Drives one WinUSB device like SMPUSBImpl does, with control pipe, bulk-in
  * index 1 and bulk-out index 3. Read time-outs here come from ConnectionTimeoutInterval, which
  * starts at 3000 ms and is applied after the 300 ms drain in open. transmit sends chunks without
  * any readiness poll. The heartbeat alternates HEART_BEAT_ZERO and HEART_BEAT_ONE, and close()
@@ -116,9 +116,9 @@ namespace Seldelio.Comm.intern.ServiceMasterConnect
         }
 
         /// <summary>
-        /// Reads the standard device descriptor and joins the strings at indexes 14, 15 and 16
-        /// (manufacturer, product, serial) with '/'. Any exception gives "Can't open: " plus the
-        /// message. Close runs either way.
+        /// Reads the standard device descriptor and joins the strings whose indexes stand at its
+        /// bytes 14, 15 and 16 (manufacturer, product, serial) with '/'. Any exception gives
+        /// "Can't open: " plus the message. Close runs either way.
         /// </summary>
         public static string GetDeviceName(WinUsbNet.UsbDevice dev)
         {

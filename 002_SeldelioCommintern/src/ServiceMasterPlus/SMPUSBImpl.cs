@@ -108,8 +108,8 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
 
         /// <summary>
         /// Reads the 18-byte standard device descriptor with GET_DESCRIPTOR (request 0x06, type 1
-        /// in the high byte of 0x100). It then looks up string indexes 14, 15 and 16, which are
-        /// manufacturer, product and serial number. The result reads as
+        /// in the high byte of 0x100). It then looks up the string indexes at its bytes 14, 15 and
+        /// 16, which are manufacturer, product and serial number. The result reads as
         /// "manufacturer/product/serial" and is cached in dev.Tag. Any exception gives "Can't open:
         /// " plus the message and leaves Tag unset. Close runs in both cases.
         /// </summary>

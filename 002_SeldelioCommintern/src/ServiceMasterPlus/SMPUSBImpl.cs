@@ -457,7 +457,7 @@ namespace Seldelio.Comm.intern.ServiceMasterPlus
                                 // Polls a one-byte control read until the first byte is non-zero.
                                 // A failed or empty read waits 500 ms and logs a dot; the fourth
                                 // one takes the device as gone and throws. A zero byte waits 200 ms.
-                                receiveBytes = receiveControlMSG(0x21, 0x20, 0x00, 0x0000, (ushort) 0x0001);
+                                receiveBytes = receiveControlMSG(0x21, 0x20, 0x00, 0x0000, 0x0001);
                                 if(receiveBytes == null || receiveBytes.Length == 0)
                                 {
                                     if(tryCount-- < 1)
